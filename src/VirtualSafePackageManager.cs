@@ -388,7 +388,7 @@ namespace VirtualSafePackageManager
 		{
 			// The trailing separator prevents a sibling such as "C:\outX" from matching the base
 			// "C:\out".
-			string fullBase = Path.GetFullPath(baseDirectory).TrimEnd('\\', '/') + "\\";
+			string fullBase = Path.GetFullPath(baseDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 			string fullPath = Path.GetFullPath(path);
 			return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
 		}
