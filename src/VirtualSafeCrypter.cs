@@ -24,14 +24,12 @@ namespace VirtualSafePackageManager
 		/// </summary>
 		public void EncryptBinary(string fileName, ref byte[][] byteArrayList, string key, byte[] iv)
 		{
-			// The file is created and truncated before the key is checked, so an invalid key
-			// leaves an empty or partial package on disk.
-			FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
 			ICryptoTransform cryptoTransform = new AesCryptoServiceProvider
 			{
 				Key = System.Text.Encoding.ASCII.GetBytes(key),
 				IV = iv
 			}.CreateEncryptor();
+			FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
 			// Closing the CryptoStream flushes the final padded AES block; closing only the file
 			// stream would leave the package short.
 			CryptoStream cryptoStream = new CryptoStream(fileStream, cryptoTransform, CryptoStreamMode.Write);

@@ -760,7 +760,7 @@ namespace VirtualSafePackageManager
 				});
 
 				// create metablock
-				var metaBlockLength = values1.Length;
+				var metaBlockLength = Encoding.Default.GetByteCount(values1);
 				var metaBlockString = metaBlockLength.ToString();
 				// A length with more than 32 digits would make the padding count negative, but an
 				// int never reaches that.

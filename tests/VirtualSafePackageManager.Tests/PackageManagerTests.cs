@@ -68,5 +68,30 @@ namespace VirtualSafePackageManager.Tests
 
 			Assert.Equal("named", File.ReadAllText(Path.Combine(Root, "export", "archive", "a.txt")));
 		}
+
+		[Fact]
+		public void CreatePackage_NameOfMultiByteCharacters_PacksAndUnpacks()
+		{
+			WriteFile("data/\u00DCbersicht.txt", Encoding.ASCII.GetBytes("summary"));
+
+			var manager = InitializedManager();
+			manager.CreatePackage(Path.Combine(Root, "data"), Root, "key", Iv, VirtualSafePackageManager.KeyLengthAes256);
+			manager.LoadPackage(Path.Combine(Root, "data.vsafe"), Path.Combine(Root, "export"), "key", Iv, VirtualSafePackageManager.KeyLengthAes256);
+
+			Assert.Equal("summary", File.ReadAllText(Path.Combine(Root, "export", "data", "\u00DCbersicht.txt")));
+		}
+
+		[Fact]
+		public void CreatePackage_KeyLengthRefused_LeavesEarlierPackageAsItWas()
+		{
+			WriteFile(@"data/a.txt", Encoding.ASCII.GetBytes("kept"));
+			var manager = InitializedManager();
+			manager.CreatePackage(Path.Combine(Root, "data"), Root, "key", Iv, VirtualSafePackageManager.KeyLengthAes256);
+			byte[] earlier = File.ReadAllBytes(Path.Combine(Root, "data.vsafe"));
+
+			Assert.ThrowsAny<Exception>(() => manager.CreatePackage(Path.Combine(Root, "data"), Root, "key", Iv, 20));
+
+			Assert.Equal(earlier, File.ReadAllBytes(Path.Combine(Root, "data.vsafe")));
+		}
 	}
 }
