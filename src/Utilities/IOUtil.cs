@@ -231,9 +231,8 @@ namespace VirtualSafePackageManager.Utilities
 				sectionEnd = content.Length;
 			}
 
-			// This is a substring test, so a key that is a prefix of another key counts as already
-			// present.
-			if (!changeset.Contains(attribute))
+			// A key counts as present only where it begins a line and is followed by '='.
+			if (!changeset.Contains("\r\n" + attribute + '='))
 			{
 				// new key
 				int insert = section.Length;
@@ -244,10 +243,11 @@ namespace VirtualSafePackageManager.Utilities
 			else
 			{
 				// existing key
-				int indexOfKey = changeset.IndexOf(attribute);
-				// If the key is on the last line with no CRLF after it, charCount is negative and
-				// Remove throws.
+				int indexOfKey = changeset.IndexOf("\r\n" + attribute + '=') + 2;
+				// With no CRLF after the key's line, its value runs to the end of the section.
 				int charCount = changeset.IndexOf("\r\n", indexOfKey) - indexOfKey;
+				if (charCount < 0)
+					charCount = changeset.Length - indexOfKey;
 				changeset = changeset.Remove(indexOfKey, charCount);
 				changeset = changeset.Insert(indexOfKey, (attribute + '=' + value));
 			}
@@ -302,9 +302,9 @@ namespace VirtualSafePackageManager.Utilities
 		public static string GetValueFromKey(string key, string content)
 		{
 			string result = string.Empty;
-			// The first occurrence wins, so "filename_1" also matches inside "filename_10"; the
-			// value is read from the character after key plus one.
-			int keyBeginIndex = content.IndexOf(key);
+			// The key must begin a line and be followed by '=', so "filename_1" does not match
+			// inside "filename_10" or inside a value.
+			int keyBeginIndex = ("\r\n" + content).IndexOf("\r\n" + key + '=');
 			if (keyBeginIndex < 0)
 				return string.Empty;
 			keyBeginIndex += key.Length + 1; // after '='

@@ -46,11 +46,12 @@ namespace VirtualSafePackageManager.Tests
 		public void LoadPackage_LegacyIniInformationBlock_UnpacksEveryFile()
 		{
 			var infoBlock = new byte[524288];
-			Encoding.ASCII.GetBytes("[filename]\r\nfilename_0=one.txt\r\nfilename_1=two.txt\r\n[filesize]\r\nfilesize_0=5\r\nfilesize_1=6\r\n").CopyTo(infoBlock, 0);
+			// The first name holds the second key, which must not be read from inside it.
+			Encoding.ASCII.GetBytes("[filename]\r\nfilename_0=filename_1.txt\r\nfilename_1=two.txt\r\n[filesize]\r\nfilesize_0=5\r\nfilesize_1=6\r\n").CopyTo(infoBlock, 0);
 
 			string unpacked = Load(BuildPackage("no number", infoBlock, "first", "second"));
 
-			Assert.Equal("first", File.ReadAllText(Path.Combine(unpacked, "one.txt")));
+			Assert.Equal("first", File.ReadAllText(Path.Combine(unpacked, "filename_1.txt")));
 			Assert.Equal("second", File.ReadAllText(Path.Combine(unpacked, "two.txt")));
 		}
 
