@@ -87,6 +87,11 @@ namespace VirtualSafePackageManager
 			// the read-size of the crypto-stream read function
 			while ((totalBytesRead = cryptoStream.Read(cryptoBuffer, 0, BlockSize)) > 0)
 			{
+				// A read may return fewer bytes before the end of the data, so the buffer is filled
+				// until it is full or the stream ends.
+				int bytesRead;
+				while (totalBytesRead < BlockSize && (bytesRead = cryptoStream.Read(cryptoBuffer, totalBytesRead, BlockSize - totalBytesRead)) > 0)
+					totalBytesRead += bytesRead;
 				// Full reads keep their buffer and a new one is allocated, so every chunk except
 				// possibly the last is exactly BlockSize long; GetInfoBlockContentFromData and
 				// GetFileFromData rely on this.
@@ -98,8 +103,8 @@ namespace VirtualSafePackageManager
 				}
 				else if (totalBytesRead > 0)
 				{
-					// A short read is copied into a right-sized array so that the sum of chunk
-					// lengths equals the plaintext length.
+					// The short last read is copied into a right-sized array so that the sum of
+					// chunk lengths equals the plaintext length.
 					byte[] byteData = new byte[totalBytesRead];
 					Array.Copy(cryptoBuffer, byteData, totalBytesRead);
 					// attach remaining buffer with the minor amount of data we obtained after the whole crypto-stream.read function
@@ -126,16 +131,19 @@ namespace VirtualSafePackageManager
 				Key = System.Text.Encoding.ASCII.GetBytes(key),
 				IV = iv
 			}.CreateDecryptor();
-			FileStream inputFileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
-			CryptoStream cryptoStream = new CryptoStream(inputFileStream, cryptoTransform, CryptoStreamMode.Read);
+			// The file is closed even when a wrong key makes the padding check throw; closing the
+			// CryptoStream then would throw again and hide that first error.
+			using (FileStream inputFileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read))
+			{
+				CryptoStream cryptoStream = new CryptoStream(inputFileStream, cryptoTransform, CryptoStreamMode.Read);
 
-			// The whole decrypted package is held in memory as a list of chunks.
-			byte[][] dataList = GetByteArrayForCryptoStream(cryptoStream, fileLength);
+				// The whole decrypted package is held in memory as a list of chunks.
+				byte[][] dataList = GetByteArrayForCryptoStream(cryptoStream, fileLength);
 
-			cryptoStream.Close();
-			inputFileStream.Close();
+				cryptoStream.Close();
 
-			return dataList;
+				return dataList;
+			}
 		}
 
 		/// <summary>
