@@ -703,6 +703,8 @@ namespace VirtualSafePackageManager
 			{
 				throw new ArgumentNullException("nativeKey");
 			}
+			// A trailing separator would cut the first character off every relative name.
+			packageDirectory = packageDirectory.TrimEnd('\\', '/');
 			string exportFileName = string.Empty;
 			if (encryptedPackageFileName.Equals(string.Empty))
 			{
@@ -710,7 +712,7 @@ namespace VirtualSafePackageManager
 			}
 			else
 			{
-				exportFileName = encryptedPackageFileName;
+				exportFileName = encryptedPackageFileName + ".vsafe";
 			}
 
 			try

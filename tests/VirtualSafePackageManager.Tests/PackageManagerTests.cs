@@ -64,7 +64,7 @@ namespace VirtualSafePackageManager.Tests
 
 			var manager = InitializedManager();
 			manager.CreatePackage(Path.Combine(Root, "data"), Root, "archive", "key", Iv, VirtualSafePackageManager.KeyLengthAes128);
-			manager.LoadPackage(Path.Combine(Root, "archive"), Path.Combine(Root, "export"), "key", Iv, VirtualSafePackageManager.KeyLengthAes128);
+			manager.LoadPackage(Path.Combine(Root, "archive.vsafe"), Path.Combine(Root, "export"), "key", Iv, VirtualSafePackageManager.KeyLengthAes128);
 
 			Assert.Equal("named", File.ReadAllText(Path.Combine(Root, "export", "archive", "a.txt")));
 		}
