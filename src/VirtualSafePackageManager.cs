@@ -44,7 +44,7 @@ namespace VirtualSafePackageManager
 		private static VirtualSafePackageManager Instance;
 
 		private const string LogstatusWarning = "WARN";
-		private const string LogstatusFailue = "FAILURE";
+		private const string LogstatusFailure = "FAILURE";
 		private const string LogstatusInfo = "INFO";
 
 		private const string MessageDecryptionFailure = "The decryption mechanism or key is invalid.";
@@ -208,7 +208,7 @@ namespace VirtualSafePackageManager
 					}
 					catch (Exception e)
 					{
-						WriteToLog("@AutoCleanup: Automatic cleanup failed.", LogstatusFailue, e);
+						WriteToLog("@AutoCleanup: Automatic cleanup failed.", LogstatusFailure, e);
 					}
 				}
 				count++;
@@ -379,7 +379,7 @@ namespace VirtualSafePackageManager
 			catch (Exception e)
 			{
 				var message = string.Format("Unable to decrypt file \"{0}\" [FileSize={1}].", sectionElementFileName, fileSize);
-				WriteToLog("@LoadPackage//DecryptFile: " + message, LogstatusFailue, e);
+				WriteToLog("@LoadPackage//DecryptFile: " + message, LogstatusFailure, e);
 				throw new Exception(message, e);
 			}
 		}
@@ -584,7 +584,7 @@ namespace VirtualSafePackageManager
 			}
 			catch (Exception e)
 			{
-				WriteToLog("@LoadPackage: Unable to load package \"" + vsafeFileName + "\".", LogstatusFailue, e);
+				WriteToLog("@LoadPackage: Unable to load package \"" + vsafeFileName + "\".", LogstatusFailure, e);
 				// Rethrowing with "throw e" resets the stack trace of the original exception.
 				throw e;
 			}
@@ -785,7 +785,7 @@ namespace VirtualSafePackageManager
 			}
 			catch (Exception e)
 			{
-				WriteToLog("@CreatePackage: Unable to create package \"" + exportFileName + "\".", LogstatusFailue, e);
+				WriteToLog("@CreatePackage: Unable to create package \"" + exportFileName + "\".", LogstatusFailure, e);
 				throw e;
 			}
 		}
