@@ -192,14 +192,14 @@ namespace VirtualSafePackageManager
 		private void AutoCleanup(string virtualSafeManagerDirectory)
 		{
 			// delete all old files
-			List<string> VsafeFiles = IOUtil.GetFilesInDirectory(virtualSafeManagerDirectory);
+			List<string> vsafeFiles = IOUtil.GetFilesInDirectory(virtualSafeManagerDirectory);
 			// File names begin with a timestamp, so an ordinal sort is chronological; walking from
 			// the end keeps the 16 newest files, including the pair just created.
-			VsafeFiles.Sort();
+			vsafeFiles.Sort();
 			int count = 1;
-			for (int i = VsafeFiles.Count - 1; i >= 0; i--)
+			for (int i = vsafeFiles.Count - 1; i >= 0; i--)
 			{
-				string nextFile = virtualSafeManagerDirectory + "\\" + VsafeFiles[i];
+				string nextFile = virtualSafeManagerDirectory + "\\" + vsafeFiles[i];
 				if (count > MaxLogfileCount)
 				{
 					try
@@ -230,11 +230,11 @@ namespace VirtualSafePackageManager
 			string sizeString = Encoding.Default.GetString(size);
 			if (!string.IsNullOrEmpty(sizeString))
 			{
-				int _out = 0;
+				int parsedSize = 0;
 				// A padded value such as "1234" followed by spaces parses, because int.TryParse
 				// allows trailing whitespace by default.
-				if (int.TryParse(sizeString, out _out))
-					return _out;
+				if (int.TryParse(sizeString, out parsedSize))
+					return parsedSize;
 			}
 
 			// metablock not found, throw it out to handle the old VirtualSafe system
@@ -403,10 +403,10 @@ namespace VirtualSafePackageManager
 			if (oldVersion)
 			{
 				// test legacy patterns
-				Regex match_filename = new Regex(@"\" + "[filename]");
-				Regex match_filesize = new Regex(@"\" + "[filesize]");
+				Regex fileNamePattern = new Regex(@"\" + "[filename]");
+				Regex fileSizePattern = new Regex(@"\" + "[filesize]");
 
-				if (match_filename.IsMatch(infoBlockContent) && match_filesize.IsMatch(infoBlockContent))
+				if (fileNamePattern.IsMatch(infoBlockContent) && fileSizePattern.IsMatch(infoBlockContent))
 				{
 					FlushInfoBlock(infoBlockPath, infoBlockContent);
 					// Legacy sizes and names are read back from the info file just written, so the
@@ -597,8 +597,8 @@ namespace VirtualSafePackageManager
 		/// </summary>
 		private bool TryDeserializeInfoBlock(ref string infoBlockContent) {
 			try {
-				var index_check = infoBlockContent.IndexOf(infoBlockStartPattern);
-				if (index_check == 0 && JsonConvert.DeserializeObject<InformationBlock>(infoBlockContent) != null)
+				var patternIndex = infoBlockContent.IndexOf(infoBlockStartPattern);
+				if (patternIndex == 0 && JsonConvert.DeserializeObject<InformationBlock>(infoBlockContent) != null)
 					return true;
 			}
 			catch (Exception) {
@@ -755,14 +755,14 @@ namespace VirtualSafePackageManager
 					);
 				}
 
-				var values1 = JsonConvert.SerializeObject(new InformationBlock
+				var infoBlockJson = JsonConvert.SerializeObject(new InformationBlock
 				{
 					FileObjects = fileObjects,
 					DirectoryObjects = directoryObjects
 				});
 
 				// create metablock
-				var metaBlockLength = Encoding.Default.GetByteCount(values1);
+				var metaBlockLength = Encoding.Default.GetByteCount(infoBlockJson);
 				var metaBlockString = metaBlockLength.ToString();
 				// A length with more than 32 digits would make the padding count negative, but an
 				// int never reaches that.
@@ -771,8 +771,8 @@ namespace VirtualSafePackageManager
 				dataList.Insert(1, Encoding.Default.GetBytes(metaBlockString));
 
 				// byte information block
-				byte[] values2 = Encoding.Default.GetBytes(values1);
-				dataList.Add(values2);
+				byte[] infoBlockBytes = Encoding.Default.GetBytes(infoBlockJson);
+				dataList.Add(infoBlockBytes);
 
 				byte[][] dataByteArray = dataList.ToArray();
 
@@ -812,9 +812,9 @@ namespace VirtualSafePackageManager
 				}
 			}
 			var sb = new StringBuilder();
-			foreach (char _char in managedKey)
+			foreach (char character in managedKey)
 			{
-				sb.Append(_char);
+				sb.Append(character);
 			}
 			return sb.ToString();
 		}

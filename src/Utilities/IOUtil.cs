@@ -37,12 +37,12 @@ namespace VirtualSafePackageManager.Utilities
 		public static List<string> GetFilesInDirectory(string directory)
 		{
 			var vsafeFiles = new List<string>();
-			var directory_info = new DirectoryInfo(directory);
+			var directoryInfo = new DirectoryInfo(directory);
 			// Only file names are returned, without the directory part; callers prepend the
 			// directory themselves.
-			foreach (FileInfo File in directory_info.GetFiles("*.*"))
+			foreach (FileInfo fileInfo in directoryInfo.GetFiles("*.*"))
 			{
-				vsafeFiles.Add(File.Name);
+				vsafeFiles.Add(fileInfo.Name);
 			}
 			return vsafeFiles;
 		}
@@ -308,11 +308,11 @@ namespace VirtualSafePackageManager.Utilities
 			if (keyBeginIndex < 0)
 				return string.Empty;
 			keyBeginIndex += key.Length + 1; // after '='
-			int keyEndIndex = content.IndexOf("\r\n", keyBeginIndex) - keyBeginIndex;
-			if (keyEndIndex < 0)
+			int valueLength = content.IndexOf("\r\n", keyBeginIndex) - keyBeginIndex;
+			if (valueLength < 0)
 				result = content.Substring(keyBeginIndex);
 			else
-				result = content.Substring(keyBeginIndex, keyEndIndex);
+				result = content.Substring(keyBeginIndex, valueLength);
 			return result;
 		}
 	}
