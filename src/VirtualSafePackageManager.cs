@@ -137,7 +137,7 @@ namespace VirtualSafePackageManager
 				// never throws into the caller.
 				var streamWriter = new StreamWriter(new FileStream(LogfilePath, FileMode.Append, FileAccess.Write), Encoding.Default);
 				var timeStamp = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
-				streamWriter.WriteLine(status.ToString() + "\t" + timeStamp + "\t" + message + "\t");
+				streamWriter.WriteLine(status + "\t" + timeStamp + "\t" + message + "\t");
 				if (e != null)
 				{
 					streamWriter.WriteLine(string.Format("Exception => {0}", e));
@@ -304,12 +304,6 @@ namespace VirtualSafePackageManager
 		/// </summary>
 		private byte[][] GetFileFromData(ref byte[][] datalist, long startIndex, long fileLength)
 		{
-			long totalLength = 0;
-			foreach (byte[] data in datalist)
-			{
-				totalLength += data.Length;
-			}
-
 			long globalCounter = 0;
 			var fileArrays = new List<byte[]>();
 			long containedLength = 0;
@@ -341,7 +335,7 @@ namespace VirtualSafePackageManager
 						{
 							// Later chunks are always copied from offset 0, because file data
 							// continues without gaps across chunk boundaries.
-							long sizeArray = remaining > VirtualSafeCrypter.BlockSize ? VirtualSafeCrypter.BlockSize : fileLength - containedLength;
+							long sizeArray = remaining > VirtualSafeCrypter.BlockSize ? VirtualSafeCrypter.BlockSize : remaining;
 
 							var fileArray = new byte[sizeArray];
 							Array.Copy(data, 0, fileArray, 0, sizeArray);
@@ -403,8 +397,8 @@ namespace VirtualSafePackageManager
 			if (oldVersion)
 			{
 				// test legacy patterns
-				Regex fileNamePattern = new Regex(@"\" + "[filename]");
-				Regex fileSizePattern = new Regex(@"\" + "[filesize]");
+				Regex fileNamePattern = new Regex(@"\[filename]");
+				Regex fileSizePattern = new Regex(@"\[filesize]");
 
 				if (fileNamePattern.IsMatch(infoBlockContent) && fileSizePattern.IsMatch(infoBlockContent))
 				{
@@ -613,35 +607,28 @@ namespace VirtualSafePackageManager
 		/// </summary>
 		private bool TryFindInfoBlock(byte[][] datalist, ref string infoBlockContent)
 		{
-			using (MemoryStream ms = new MemoryStream())
-			{
-				using (BinaryWriter bw = new BinaryWriter(ms))
-				{
-					// build array
-					var infoBlockBuilder = new List<byte>();
-					for (var i = datalist.Length - 1; i >= 0; i--) {
-						var data = datalist[i];
-						for (var k = data.Length - 1; k >= 0; k--) {
-							var d = data[k];
-							// Inserting at the front of the list on every byte, and decoding again
-							// each time, makes this scan quadratic in the size of the data.
-							infoBlockBuilder.Insert(0, d);
+			// build array
+			var infoBlockBuilder = new List<byte>();
+			for (var i = datalist.Length - 1; i >= 0; i--) {
+				var data = datalist[i];
+				for (var k = data.Length - 1; k >= 0; k--) {
+					// Inserting at the front of the list on every byte, and decoding again
+					// each time, makes this scan quadratic in the size of the data.
+					infoBlockBuilder.Insert(0, data[k]);
 
-							// attempt...
-							// (a) the character of the info-block start-pattern even has been reached
-							// (b) we build something like a byte array with the presence of our info block content
+					// attempt...
+					// (a) the character of the info-block start-pattern even has been reached
+					// (b) we build something like a byte array with the presence of our info block content
 
-							infoBlockContent = Encoding.Default.GetString(infoBlockBuilder.ToArray());
+					infoBlockContent = Encoding.Default.GetString(infoBlockBuilder.ToArray());
 
-							// start deserialization (a -> b)
-							if (TryDeserializeInfoBlock(ref infoBlockContent))
-								return true;
-						}
-					}
-
-					return false;
+					// start deserialization (a -> b)
+					if (TryDeserializeInfoBlock(ref infoBlockContent))
+						return true;
 				}
 			}
+
+			return false;
 		}
 
 		/// <summary>

@@ -221,8 +221,7 @@ namespace VirtualSafePackageManager.Utilities
 			sectionEnd = content.IndexOf("\r\n[", sectionBegin + 1);
 			if (sectionEnd > sectionBegin)
 			{
-				int sectionLength = 0;
-				sectionLength = sectionEnd - sectionBegin;
+				int sectionLength = sectionEnd - sectionBegin;
 				changeset = content.Substring(sectionBegin, sectionLength);
 			}
 			else
@@ -236,8 +235,7 @@ namespace VirtualSafePackageManager.Utilities
 			{
 				// new key
 				int insert = section.Length;
-				string newKey = string.Empty;
-				newKey = "\r\n" + attribute + '=' + value;
+				string newKey = "\r\n" + attribute + '=' + value;
 				changeset = changeset.Insert(insert, newKey);
 			}
 			else
@@ -249,7 +247,7 @@ namespace VirtualSafePackageManager.Utilities
 				if (charCount < 0)
 					charCount = changeset.Length - indexOfKey;
 				changeset = changeset.Remove(indexOfKey, charCount);
-				changeset = changeset.Insert(indexOfKey, (attribute + '=' + value));
+				changeset = changeset.Insert(indexOfKey, attribute + '=' + value);
 			}
 			content = content.Remove(sectionBegin, (sectionEnd - sectionBegin));
 			content = content.Insert(sectionBegin, changeset);
