@@ -586,7 +586,7 @@ namespace VirtualSafePackageManager
 
 		/// <summary>
 		/// Deserializes the information block into an object. Checks for null-values or exceptions and in this case returns 
-		/// false, indicating that two has failed and we should maybe try to use a different fetching algorithm to recieve raw 
+		/// false, indicating that this has failed and we should maybe try to use a different fetching algorithm to recieve raw 
 		/// information from the given byte arrays.
 		/// </summary>
 		private bool TryDeserializeInfoBlock(ref string infoBlockContent) {
@@ -637,7 +637,7 @@ namespace VirtualSafePackageManager
 		private void CleanupOnSuccess(string infoBlockPath)
 		{
 			// Special case - Only delete the info block. The other files are deleted by the cleanup methods
-			// when the package manager is instantiated on two operations were successful.
+			// when the package manager is instantiated.
 			try
 			{
 				if (File.Exists(infoBlockPath))

@@ -22,7 +22,7 @@ namespace VirtualSafePackageManager.Utilities
 		/// <summary>
 		/// Deletes a given file located on the filesystem by specifying its path.
 		/// </summary>
-		/// <param name="file">The absolute path to the file.</param>
+		/// <param name="fileName">The absolute path to the file.</param>
 		public static void DeleteFile(string fileName)
 		{
 			if (File.Exists(fileName))
@@ -270,7 +270,7 @@ namespace VirtualSafePackageManager.Utilities
 		/// </summary>
 		/// <param name="section">The section of the element.</param>
 		/// <param name="counterName">The attributes counter name.</param>
-		/// <param name="file">The absolute path to the file.</param>
+		/// <param name="fileName">The absolute path to the file.</param>
 		/// <returns>A list of section specific string items.</returns>
 		public static List<string> GetSectionElements(string section, string counterName, string fileName)
 		{
