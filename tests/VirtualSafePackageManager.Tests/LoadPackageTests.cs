@@ -26,7 +26,7 @@ namespace VirtualSafePackageManager.Tests
 				plain.Write(Encoding.ASCII.GetBytes(content), 0, content.Length);
 			plain.Write(infoBlock, 0, infoBlock.Length);
 
-			using (var aes = new AesCryptoServiceProvider { Key = Encoding.ASCII.GetBytes(Key.PadRight(32, '\0')), IV = Iv })
+			using (var aes = new AesCryptoServiceProvider { Key = Encoding.ASCII.GetBytes(Key.PadRight(VirtualSafePackageManager.KeyLengthAes256, '\0')), IV = Iv })
 			using (var encryptor = aes.CreateEncryptor())
 				return WriteFile("built.vsafe", encryptor.TransformFinalBlock(plain.ToArray(), 0, (int)plain.Length));
 		}
@@ -79,9 +79,9 @@ namespace VirtualSafePackageManager.Tests
 		{
 			var manager = InitializedManager();
 
-			Assert.Equal("packageFilePath", Assert.Throws<ArgumentNullException>(() => manager.LoadPackage("", Root, Key, Iv, 32)).ParamName);
-			Assert.Equal("exportDirectory", Assert.Throws<ArgumentNullException>(() => manager.LoadPackage("a.vsafe", "", Key, Iv, 32)).ParamName);
-			Assert.Equal("nativeKey", Assert.Throws<ArgumentNullException>(() => manager.LoadPackage("a.vsafe", Root, "", Iv, 32)).ParamName);
+			Assert.Equal("packageFilePath", Assert.Throws<ArgumentNullException>(() => manager.LoadPackage("", Root, Key, Iv, VirtualSafePackageManager.KeyLengthAes256)).ParamName);
+			Assert.Equal("exportDirectory", Assert.Throws<ArgumentNullException>(() => manager.LoadPackage("a.vsafe", "", Key, Iv, VirtualSafePackageManager.KeyLengthAes256)).ParamName);
+			Assert.Equal("nativeKey", Assert.Throws<ArgumentNullException>(() => manager.LoadPackage("a.vsafe", Root, "", Iv, VirtualSafePackageManager.KeyLengthAes256)).ParamName);
 		}
 
 		[Fact]
