@@ -291,10 +291,10 @@ namespace VirtualSafePackageManager
 
 			// Calculate information block from data.
 			byte[] infoBlock = null;
-			using (var encrypter = new VirtualSafeCrypter())
+			using (var crypter = new VirtualSafeCrypter())
 			{
 				var infoBlocks = infoBlockArrays.ToArray();
-				infoBlock = encrypter.GetByteArrayFromByteArrayList(ref infoBlocks);
+				infoBlock = crypter.GetByteArrayFromByteArrayList(ref infoBlocks);
 			}
 			return Encoding.Default.GetString(infoBlock);
 		}

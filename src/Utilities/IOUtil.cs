@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Text;
-using Microsoft.Win32;
 
 namespace VirtualSafePackageManager.Utilities
 {
